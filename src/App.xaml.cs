@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace FirmwareUpdater
+{
+    public partial class App : Application
+    {
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace FirmwareUpdater
+{
+    public class AppSoftwareInfo
+    {
+        public string Version;
+    }
+}
