@@ -1,10 +1,13 @@
 using System;
 using System.IO.Compression;
-using FirmwareUpdater.FirmwareService.UpdateProtocols;
 using FirmwareUpdater.Windows;
 
 namespace FirmwareUpdater.FirmwareService
 {
+	public delegate void DeviceFoundEventHandler(object sender, DeviceFoundEventArgs e);
+	public delegate void FirmwareUpdateProgressEventHandler(object sender, FirmwareUpdateProgressEventArgs e);
+	public delegate void FirmwareUpdateDoneEventHandler(object sender, FirmwareUpdateDoneEventArgs e);
+
 	/// <summary>
 	/// Represents the event arguments for when a device is found, and passes along the number of devices found.
 	/// </summary>

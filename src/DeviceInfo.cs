@@ -1,0 +1,6 @@
+namespace FirmwareUpdater
+{
+    public class DeviceInfo
+    {
+    }
+}

@@ -1,0 +1,8 @@
+namespace FirmwareUpdater
+{
+    public class InstructionStep
+    {
+        public string Description;
+        public string ImageUrl;
+    }
+}

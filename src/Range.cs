@@ -1,0 +1,8 @@
+namespace FirmwareUpdater
+{
+    public class Range
+    {
+        public string From;
+        public string To;
+    }
+}
