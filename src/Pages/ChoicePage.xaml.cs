@@ -46,7 +46,7 @@ namespace FirmwareUpdater.Pages
 
         private void RefreshView()
         {
-            if (m_DeviceElement is Device)
+            if (m_DeviceElement is DeviceGroup)
                 CustomFirmwareButton.IsEnabled = false;
         }
 

@@ -11,6 +11,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Interop;
 
 namespace FirmwareUpdater.Pages
 {
@@ -42,6 +43,7 @@ namespace FirmwareUpdater.Pages
         bool m_IsMsgDialogShown;
         
         CancellationTokenSource m_SearchingTokenSource;
+        HwndSource m_HwndSource;
 
         
         public InstructionPage(DeviceElement deviceElement)
@@ -219,7 +221,7 @@ namespace FirmwareUpdater.Pages
         {
             NextButton.Click += (sender1, e1) =>
             {
-                MoveToSoftwarePage();
+                MoveToChoicePage();
             };
             ActivateNextButton();
         }
@@ -378,11 +380,15 @@ namespace FirmwareUpdater.Pages
 
         private void InstructionPage_Loaded(object sender, RoutedEventArgs e)
         {
+            m_HwndSource = HwndSource.FromHwnd(new WindowInteropHelper(Window.GetWindow(this)).Handle);
+            m_HwndSource.AddHook(WndProc_DeviceChanged);
             StartLookingForAllDevices();
         }
 
         private void InstructionPage_Unloaded(object sender, RoutedEventArgs e)
         {
+            // Window.GetWindow finds no window once the page has left the frame, hence the kept source.
+            m_HwndSource.RemoveHook(WndProc_DeviceChanged);
             DfuFirmwareService.Instance.OnDevicesFound -= DfuFirmwareService_OnDevicesFound;
             DfuFirmwareService.Instance.LookingForDevices = false;
 

@@ -110,7 +110,7 @@ namespace FirmwareUpdater.FirmwareService.Esp32
                     case CommandCodes.FLASH_DATA:
                     case CommandCodes.MEM_DATA:
                     case CommandCodes.FLASH_DEFL_DATA:
-                        Value = GetChecksum(data);
+                        Value = GetChecksum(data.Skip(16).ToArray()); // data to write only, after the 16-byte header
                         break;
                     default:
                         Value = 0x0;

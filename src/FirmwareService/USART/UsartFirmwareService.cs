@@ -113,7 +113,7 @@ namespace FirmwareUpdater.FirmwareService.USART
         /// Representation class of interanl chip flash sector
         /// </summary>
         /// <remarks>Read-only access to all members</remarks>
-        private class MappingSector
+        internal class MappingSector
         {
             /// <summary>
             /// Sector name
@@ -425,7 +425,7 @@ namespace FirmwareUpdater.FirmwareService.USART
         /// </summary>
         /// <param name="mappingDescription">String mapping of sectors</param>
         /// <returns>List of supported sectors</returns>
-        private static List<MappingSector> ParseSectorsListFromDescription(string mappingDescription)
+        internal static List<MappingSector> ParseSectorsListFromDescription(string mappingDescription)
         {
             List<MappingSector> resultList = null; // List of sectors
 
@@ -492,10 +492,10 @@ namespace FirmwareUpdater.FirmwareService.USART
                             case 'a':
                                 sectorMode = MappingSector.SectorMode.Read;
                                 break;
-                            case 'c':
+                            case 'e':
                                 sectorMode = MappingSector.SectorMode.Read | MappingSector.SectorMode.Write;
                                 break;
-                            case 'e':
+                            case 'c':
                                 sectorMode = MappingSector.SectorMode.Read | MappingSector.SectorMode.Erase;
                                 break;
                             case 'g':

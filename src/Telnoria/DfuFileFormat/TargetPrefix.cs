@@ -63,7 +63,7 @@ namespace Telnoria.DfuFileFormat
 
             // Returns the index of the first place the buffer holds the ASCII bytes of Signature,
             // or -1 when there is none.
-            for (int i = 0; i < buffer.Length - Signature.Length; i++)
+            for (int i = 0; i <= buffer.Length - Signature.Length; i++)
             {
                 if (Encoding.ASCII.GetString(buffer, i, Signature.Length).Equals(Signature))
                 {

@@ -1,0 +1,106 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using FirmwareUpdater.FirmwareService;
+using FirmwareUpdater.FirmwareService.USART;
+using SerialDevices;
+using Telnoria.DfuFileFormat;
+using Xunit;
+
+namespace FirmwareUpdater.Tests
+{
+    public class UsartFirmwareServiceTests
+    {
+        private static UsartFirmwareService Service => UsartFirmwareService.Instance;
+
+        /// <summary>
+        /// Looks for the bootloader stand-in on a pty pair, runs the test, then ends the service's threads and port.
+        /// </summary>
+        private static void WithBootloader(Action<PtyPair, Stm32UsartBootloader> test)
+        {
+            using (var pty = new PtyPair())
+            using (var bootloader = new Stm32UsartBootloader(pty.DevicePort))
+            {
+                try
+                {
+                    var search = Task.Run(() => Service.LookForDevices(pty.ProgramPort));
+                    if (!search.Wait(10000))
+                    {
+                        Service.LookingForDevices = false;
+                        search.Wait();
+                    }
+                    test(pty, bootloader);
+                }
+                finally
+                {
+                    Service.AbortTask();
+                    Service.DisconnectAllDevices();
+                }
+            }
+        }
+
+        /// <summary>
+        /// Runs UpdateFirmware until OnFirmwareUpdateDone or a failed progress; returns the failure message, or null.
+        /// </summary>
+        private static string Update(DeviceEntry device, string path)
+        {
+            string failure = "no answer";
+            var ended = new ManualResetEventSlim();
+            FirmwareUpdateProgressEventHandler progress = (s, e) => { if (e.Failed) { failure = e.Message; ended.Set(); } };
+            FirmwareUpdateDoneEventHandler done = (s, e) => { if (failure == "no answer") failure = null; ended.Set(); };
+            Service.OnFirmwareUpdateProgress += progress;
+            Service.OnFirmwareUpdateDone += done;
+            try
+            {
+                Service.UpdateFirmware(device, path);
+                ended.Wait(30000);
+                return failure;
+            }
+            finally
+            {
+                Service.OnFirmwareUpdateProgress -= progress;
+                Service.OnFirmwareUpdateDone -= done;
+            }
+        }
+
+        [Fact]
+        public void LookForDevices_FindsTheBootloaderOnThePort()
+        {
+            WithBootloader((pty, bootloader) =>
+                Assert.Equal(pty.ProgramPort, Assert.Single(Service.ConnectedDevices).SerialPortName));
+        }
+
+        [Fact]
+        public void UpdateFirmware_WritesTheDfuElementsToTheBootloader()
+        {
+            var random = new Random(1);
+            byte[] first = new byte[700];
+            byte[] second = new byte[0x4000 + 6]; // spans two sectors
+            random.NextBytes(first);
+            random.NextBytes(second);
+            string path = DfuTestFile.Write(new ImageElement(0x08000000, first), new ImageElement(0x08004000, second));
+
+            try
+            {
+                WithBootloader((pty, bootloader) =>
+                {
+                    Assert.Null(Update(Service.ConnectedDevices.Single(), path));
+                    Assert.Equal(first, bootloader.Read(0x08000000, first.Length));
+                    Assert.Equal(second, bootloader.Read(0x08004000, second.Length));
+                });
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+        }
+
+        [Fact]
+        public void UpdateFirmware_RefusesAFileThatIsNeitherDfuNorBin()
+        {
+            Assert.Equal("Wrong file format", Update(new DeviceEntry(0, 0, "none"), "firmware.hex"));
+        }
+    }
+}
