@@ -45,15 +45,10 @@ namespace SerialDevices
         private static readonly byte[] s_SyncData = new byte[] { 0x07, 0x07, 0x12, 0x20 }.Concat(Enumerable.Repeat((byte)0x55, 32)).ToArray();
 
         /// <summary>
-        /// Written bytes by offset; missing offsets read as erased (0xFF)
-        /// </summary>
-        private Dictionary<uint, byte> m_Flash = new Dictionary<uint, byte>();
-
-        /// <summary>
         /// Download set up by FLASH_BEGIN, until FLASH_END
         /// </summary>
-        private bool m_FlashMode;
-        private uint m_FlashOffset;
+        private bool m_MemoryMode;
+        private uint m_MemoryOffset;
         private int m_BlocksCount;
         private int m_BlockSize;
         private int m_NextSequence;
@@ -65,20 +60,6 @@ namespace SerialDevices
         public Esp32RomLoader(string portName)
             : base(portName, Parity.None)
         {
-        }
-
-        /// <summary>
-        /// Reads the flash as the ROM loader holds it
-        /// </summary>
-        /// <param name="offset">Start offset</param>
-        /// <param name="count">Number of bytes</param>
-        /// <returns>Bytes at the offset, 0xFF where nothing was written</returns>
-        public byte[] Read(uint offset, int count)
-        {
-            lock (m_Flash)
-            {
-                return Enumerable.Range(0, count).Select(i => m_Flash.TryGetValue(offset + (uint)i, out byte b) ? b : (byte)0xFF).ToArray();
-            }
         }
 
         /// <summary>
@@ -131,15 +112,9 @@ namespace SerialDevices
                         // Erases whole sectors
                         uint start = offset / SECTOR_SIZE * SECTOR_SIZE;
                         uint end = (offset + eraseSize + SECTOR_SIZE - 1) / SECTOR_SIZE * SECTOR_SIZE;
-                        lock (m_Flash)
-                        {
-                            foreach (uint address in m_Flash.Keys.Where(a => a >= start && a < end).ToList())
-                            {
-                                m_Flash.Remove(address);
-                            }
-                        }
-                        m_FlashMode = true;
-                        m_FlashOffset = offset;
+                        Erase(start, end);
+                        m_MemoryMode = true;
+                        m_MemoryOffset = offset;
                         m_BlocksCount = BitConverter.ToInt32(data, 4);
                         m_BlockSize = BitConverter.ToInt32(data, 8);
                         m_NextSequence = 0;
@@ -150,7 +125,7 @@ namespace SerialDevices
                 case FLASH_DATA:
                     {
                         // Data size, sequence number, two zero words, then the data to write
-                        if (!m_FlashMode || data.Length < 16)
+                        if (!m_MemoryMode || data.Length < 16)
                         {
                             Answer(command, INVALID_MESSAGE);
                             return;
@@ -167,12 +142,12 @@ namespace SerialDevices
                             Answer(command, INVALID_CRC);
                             return;
                         }
-                        uint address = m_FlashOffset + (uint)(sequence * m_BlockSize);
-                        lock (m_Flash)
+                        uint address = m_MemoryOffset + (uint)(sequence * m_BlockSize);
+                        lock (m_Memory)
                         {
                             for (int i = 0; i < size; i++)
                             {
-                                m_Flash[address + (uint)i] = data[16 + i];
+                                m_Memory[address + (uint)i] = data[16 + i];
                             }
                         }
                         m_NextSequence++;
@@ -182,7 +157,7 @@ namespace SerialDevices
 
                 case FLASH_END:
                     // One word: 0 to reboot, 1 to stay in the loader; nothing runs here either way
-                    m_FlashMode = false;
+                    m_MemoryMode = false;
                     Answer(command, 0);
                     break;
 

@@ -1,7 +1,9 @@
 // Stands in for the serial end of a device: holds the device's port open and serves requests
 // on a background thread; the stand-in devices derive from it.
 using System;
+using System.Collections.Generic;
 using System.IO.Ports;
+using System.Linq;
 using System.Threading;
 
 namespace SerialDevices
@@ -16,6 +18,11 @@ namespace SerialDevices
         /// Device's end of the link
         /// </summary>
         protected SerialPort m_Port;
+
+        /// <summary>
+        /// Written bytes by address; missing addresses read as erased (0xFF)
+        /// </summary>
+        protected Dictionary<uint, byte> m_Memory = new Dictionary<uint, byte>();
 
         /// <summary>
         /// Thread serving requests
@@ -75,6 +82,34 @@ namespace SerialDevices
         protected byte ReadByte()
         {
             return (byte)m_Port.ReadByte();
+        }
+
+        /// <summary>
+        /// Reads the memory as the device holds it
+        /// </summary>
+        /// <param name="address">Start address</param>
+        /// <param name="count">Number of bytes</param>
+        /// <returns>Bytes at the address, 0xFF where nothing was written</returns>
+        public byte[] Read(uint address, int count)
+        {
+            lock (m_Memory)
+            {
+                return Enumerable.Range(0, count).Select(i => m_Memory.TryGetValue(address + (uint)i, out byte b) ? b : (byte)0xFF).ToArray();
+            }
+        }
+
+        /// <summary>
+        /// Sets the memory from start up to end (exclusive) to 0xFF
+        /// </summary>
+        protected void Erase(uint start, uint end)
+        {
+            lock (m_Memory)
+            {
+                foreach (uint address in m_Memory.Keys.Where(a => a >= start && a < end).ToList())
+                {
+                    m_Memory.Remove(address);
+                }
+            }
         }
 
         /// <summary>

@@ -1,7 +1,6 @@
 // Stands in for an STM32's system-memory bootloader on USART (ST's AN3155): the 0x7F sync, then
 // commands GET, GET_ID, READ_MEM, GO, WRITE_MEM and ERASE, each a byte and its complement, each
 // answered with ACK or NACK; it keeps the bytes written to its memory.
-using System.Collections.Generic;
 using System.IO.Ports;
 using System.Linq;
 
@@ -43,11 +42,6 @@ namespace SerialDevices
         private const uint FLASH_START = 0x08000000;
 
         /// <summary>
-        /// Written bytes by address; missing addresses read as erased (0xFF)
-        /// </summary>
-        private Dictionary<uint, byte> m_Memory = new Dictionary<uint, byte>();
-
-        /// <summary>
         /// Set once the sync byte was answered
         /// </summary>
         private bool m_Synced;
@@ -59,20 +53,6 @@ namespace SerialDevices
         public Stm32UsartBootloader(string portName)
             : base(portName, Parity.Even)
         {
-        }
-
-        /// <summary>
-        /// Reads the memory as the bootloader holds it
-        /// </summary>
-        /// <param name="address">Start address</param>
-        /// <param name="count">Number of bytes</param>
-        /// <returns>Bytes at the address, 0xFF where nothing was written</returns>
-        public byte[] Read(uint address, int count)
-        {
-            lock (m_Memory)
-            {
-                return Enumerable.Range(0, count).Select(i => m_Memory.TryGetValue(address + (uint)i, out byte b) ? b : (byte)0xFF).ToArray();
-            }
         }
 
         /// <summary>
@@ -215,14 +195,7 @@ namespace SerialDevices
         private void EraseSector(byte sector)
         {
             uint start = FLASH_START + (uint)s_SectorSizes.Take(sector).Sum(s => (long)s);
-            uint end = start + s_SectorSizes[sector];
-            lock (m_Memory)
-            {
-                foreach (uint address in m_Memory.Keys.Where(a => a >= start && a < end).ToList())
-                {
-                    m_Memory.Remove(address);
-                }
-            }
+            Erase(start, start + s_SectorSizes[sector]);
         }
 
         private byte[] ReadBytes(int count)

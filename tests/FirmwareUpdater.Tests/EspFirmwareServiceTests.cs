@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Threading;
 using FirmwareUpdater.FirmwareService;
 using FirmwareUpdater.FirmwareService.Esp32;
 using SerialDevices;
@@ -13,28 +12,9 @@ namespace FirmwareUpdater.Tests
     {
         private static EspFirmwareService Service => EspFirmwareService.Instance;
 
-        /// <summary>
-        /// Runs UpdateFirmware until OnFirmwareUpdateDone or a failed progress; returns the failure message, or null.
-        /// </summary>
         private static string Update(DeviceEntry device, string path)
         {
-            string failure = "no answer";
-            var ended = new ManualResetEventSlim();
-            FirmwareUpdateProgressEventHandler progress = (s, e) => { if (e.Failed) { failure = e.Message; ended.Set(); } };
-            FirmwareUpdateDoneEventHandler done = (s, e) => { if (failure == "no answer") failure = null; ended.Set(); };
-            Service.OnFirmwareUpdateProgress += progress;
-            Service.OnFirmwareUpdateDone += done;
-            try
-            {
-                Service.UpdateFirmware(device, path);
-                ended.Wait(30000);
-                return failure;
-            }
-            finally
-            {
-                Service.OnFirmwareUpdateProgress -= progress;
-                Service.OnFirmwareUpdateDone -= done;
-            }
+            return FirmwareUpdateRun.Run(Service, () => Service.UpdateFirmware(device, path));
         }
 
         /// <summary>

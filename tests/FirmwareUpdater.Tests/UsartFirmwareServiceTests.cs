@@ -41,28 +41,9 @@ namespace FirmwareUpdater.Tests
             }
         }
 
-        /// <summary>
-        /// Runs UpdateFirmware until OnFirmwareUpdateDone or a failed progress; returns the failure message, or null.
-        /// </summary>
         private static string Update(DeviceEntry device, string path)
         {
-            string failure = "no answer";
-            var ended = new ManualResetEventSlim();
-            FirmwareUpdateProgressEventHandler progress = (s, e) => { if (e.Failed) { failure = e.Message; ended.Set(); } };
-            FirmwareUpdateDoneEventHandler done = (s, e) => { if (failure == "no answer") failure = null; ended.Set(); };
-            Service.OnFirmwareUpdateProgress += progress;
-            Service.OnFirmwareUpdateDone += done;
-            try
-            {
-                Service.UpdateFirmware(device, path);
-                ended.Wait(30000);
-                return failure;
-            }
-            finally
-            {
-                Service.OnFirmwareUpdateProgress -= progress;
-                Service.OnFirmwareUpdateDone -= done;
-            }
+            return FirmwareUpdateRun.Run(Service, () => Service.UpdateFirmware(device, path));
         }
 
         [Fact]

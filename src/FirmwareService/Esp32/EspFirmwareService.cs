@@ -1,4 +1,3 @@
-using FirmwareUpdater.FirmwareService;
 using Telnoria.DfuFileFormat;
 using System;
 using System.Collections.Generic;
@@ -60,7 +59,7 @@ namespace FirmwareUpdater.FirmwareService.Esp32
         #region Private members variables
 
         /// <summary>
-        /// Task tread
+        /// Task thread
         /// </summary>
         private Thread m_TaskThread;
 
@@ -307,7 +306,7 @@ namespace FirmwareUpdater.FirmwareService.Esp32
         #endregion
 
 
-        #region Methos for burning firmware
+        #region Methods for burning firmware
 
         /// <summary>
         /// Updates firmware of device
