@@ -47,8 +47,8 @@ namespace SerialDevices
         /// <summary>
         /// Download set up by FLASH_BEGIN, until FLASH_END
         /// </summary>
-        private bool m_MemoryMode;
-        private uint m_MemoryOffset;
+        private bool m_FlashMode;
+        private uint m_FlashOffset;
         private int m_BlocksCount;
         private int m_BlockSize;
         private int m_NextSequence;
@@ -113,8 +113,8 @@ namespace SerialDevices
                         uint start = offset / SECTOR_SIZE * SECTOR_SIZE;
                         uint end = (offset + eraseSize + SECTOR_SIZE - 1) / SECTOR_SIZE * SECTOR_SIZE;
                         Erase(start, end);
-                        m_MemoryMode = true;
-                        m_MemoryOffset = offset;
+                        m_FlashMode = true;
+                        m_FlashOffset = offset;
                         m_BlocksCount = BitConverter.ToInt32(data, 4);
                         m_BlockSize = BitConverter.ToInt32(data, 8);
                         m_NextSequence = 0;
@@ -125,7 +125,7 @@ namespace SerialDevices
                 case FLASH_DATA:
                     {
                         // Data size, sequence number, two zero words, then the data to write
-                        if (!m_MemoryMode || data.Length < 16)
+                        if (!m_FlashMode || data.Length < 16)
                         {
                             Answer(command, INVALID_MESSAGE);
                             return;
@@ -142,7 +142,7 @@ namespace SerialDevices
                             Answer(command, INVALID_CRC);
                             return;
                         }
-                        uint address = m_MemoryOffset + (uint)(sequence * m_BlockSize);
+                        uint address = m_FlashOffset + (uint)(sequence * m_BlockSize);
                         lock (m_Memory)
                         {
                             for (int i = 0; i < size; i++)
@@ -157,7 +157,7 @@ namespace SerialDevices
 
                 case FLASH_END:
                     // One word: 0 to reboot, 1 to stay in the loader; nothing runs here either way
-                    m_MemoryMode = false;
+                    m_FlashMode = false;
                     Answer(command, 0);
                     break;
 
