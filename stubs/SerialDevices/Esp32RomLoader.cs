@@ -157,6 +157,11 @@ namespace SerialDevices
 
                 case FLASH_END:
                     // One word: 0 to reboot, 1 to stay in the loader; nothing runs here either way
+                    if (data.Length != 4)
+                    {
+                        Answer(command, INVALID_MESSAGE);
+                        return;
+                    }
                     m_FlashMode = false;
                     Answer(command, 0);
                     break;

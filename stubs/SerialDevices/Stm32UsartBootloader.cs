@@ -1,6 +1,7 @@
 // Stands in for an STM32's system-memory bootloader on USART (ST's AN3155): the 0x7F sync, then
 // commands GET, GET_ID, READ_MEM, GO, WRITE_MEM and ERASE, each a byte and its complement, each
-// answered with ACK or NACK; it keeps the bytes written to its memory.
+// answered with ACK or NACK; it keeps the bytes written to its memory, where a write only clears bits,
+// as in flash.
 using System.IO.Ports;
 using System.Linq;
 
@@ -131,7 +132,9 @@ namespace SerialDevices
                         {
                             for (int i = 0; i < data.Length; i++)
                             {
-                                m_Memory[address + (uint)i] = data[i];
+                                // Flash: a write only clears bits, an erase sets them
+                                uint at = address + (uint)i;
+                                m_Memory[at] = (byte)(data[i] & (m_Memory.TryGetValue(at, out byte old) ? old : 0xFF));
                             }
                         }
                         Send(ACK);

@@ -49,6 +49,9 @@ namespace FirmwareUpdater.Tests
         [Fact]
         public void LookForDevices_FindsTheBootloaderOnThePort()
         {
+            // A port that cannot be opened fails that search alone
+            Assert.ThrowsAny<IOException>(() => Service.LookForDevices("/dev/no-such-port"));
+
             WithBootloader((pty, bootloader) =>
                 Assert.Equal(pty.ProgramPort, Assert.Single(Service.ConnectedDevices).SerialPortName));
         }
@@ -62,6 +65,10 @@ namespace FirmwareUpdater.Tests
             random.NextBytes(first);
             random.NextBytes(second);
             string path = DfuTestFile.Write(new ImageElement(0x08000000, first), new ImageElement(0x08004000, second));
+            // Starts inside the first sector and ends where the next one starts: only the first is erased
+            byte[] third = new byte[0x3F00];
+            random.NextBytes(third);
+            string thirdPath = DfuTestFile.Write(new ImageElement(0x08000100, third));
 
             try
             {
@@ -70,18 +77,38 @@ namespace FirmwareUpdater.Tests
                     Assert.Null(Update(Service.ConnectedDevices.Single(), path));
                     Assert.Equal(first, bootloader.Read(0x08000000, first.Length));
                     Assert.Equal(second, bootloader.Read(0x08004000, second.Length));
+
+                    Assert.Null(Update(Service.ConnectedDevices.Single(), thirdPath));
+                    Assert.Equal(third, bootloader.Read(0x08000100, third.Length));
+                    Assert.Equal(second, bootloader.Read(0x08004000, second.Length));
                 });
             }
             finally
             {
                 File.Delete(path);
+                File.Delete(thirdPath);
             }
         }
 
         [Fact]
-        public void UpdateFirmware_RefusesAFileThatIsNeitherDfuNorBin()
+        public void UpdateFirmware_RefusesAFileThatIsNotDfu()
         {
             Assert.Equal("Wrong file format", Update(new DeviceEntry(0, 0, "none"), "firmware.hex"));
+
+            // A .bin is refused by the update thread, which then reports nothing more
+            string lastMessage = null;
+            FirmwareUpdateProgressEventHandler progress = (s, e) => lastMessage = e.Message;
+            Service.OnFirmwareUpdateProgress += progress;
+            try
+            {
+                Assert.Equal("Wrong file format", Update(new DeviceEntry(0, 0, "none"), "firmware.bin"));
+                Assert.True(SpinWait.SpinUntil(() => !Service.IsBusy, 5000));
+            }
+            finally
+            {
+                Service.OnFirmwareUpdateProgress -= progress;
+            }
+            Assert.Equal("Wrong file format", lastMessage);
         }
     }
 }

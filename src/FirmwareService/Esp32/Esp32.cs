@@ -163,7 +163,7 @@ namespace FirmwareUpdater.FirmwareService.Esp32
         }
         public static EspCommand GetFlashEndCommand(Boolean reboot)
         {
-            Byte[] data = new Byte[] { (Byte)(reboot ? 0x00 : 0x01) };
+            Byte[] data = BitConverter.GetBytes(reboot ? 0x00 : 0x01); // 32-bit word
             return new RequestCommand(CommandCodes.FLASH_END, data);
         }
         public static EspCommand GetFlashDataCommand(Byte[] dataToSend, Int32 sequenceNumber)
@@ -210,7 +210,7 @@ namespace FirmwareUpdater.FirmwareService.Esp32
         }
         public static EspCommand GetFlashDeflEndCommand(Boolean reboot)
         {
-            Byte[] data = new Byte[] { (Byte)(reboot ? 0x00 : 0x01) };
+            Byte[] data = BitConverter.GetBytes(reboot ? 0x00 : 0x01); // 32-bit word
             return new RequestCommand(CommandCodes.FLASH_DEFL_END, data);
         }
         public static EspCommand GetFlashDelfDataCommand(Byte[] dataToSend, Int32 sequenceNumber)

@@ -781,6 +781,7 @@ namespace FirmwareUpdater.FirmwareService.USART
 
                         m_DeviceDataList.Remove(deviceData);
                         ConnectedDevices.Remove(device);
+                        result = true;
                     }
                 }
             }
@@ -907,7 +908,15 @@ namespace FirmwareUpdater.FirmwareService.USART
                 return;
             }
 
-            portData.Port.Open(); // Throws exception if port is not available
+            try
+            {
+                portData.Port.Open(); // Throws exception if port is not available
+            }
+            catch
+            {
+                LookingForDevices = false;
+                throw;
+            }
 
             byte[] buff = { DISCOVERY_BYTE };
 
@@ -1028,7 +1037,20 @@ namespace FirmwareUpdater.FirmwareService.USART
                 // Open port if not already opened
                 if (!portDataArray[i].Port.IsOpen)
                 {
-                    portDataArray[i].Port.Open(); // Throws exception if port is not available
+                    try
+                    {
+                        portDataArray[i].Port.Open(); // Throws exception if port is not available
+                    }
+                    catch
+                    {
+                        // Closes the ports opened before this one
+                        foreach (FindPortData opened in portDataArray.Take(i))
+                        {
+                            opened.Port.Close();
+                        }
+                        LookingForDevices = false;
+                        throw;
+                    }
 
                     // Magic incantation to clear serial port buffers
                     if (portDataArray[i].Port.BytesToRead == 0)
@@ -1250,7 +1272,10 @@ namespace FirmwareUpdater.FirmwareService.USART
                                     {
                                         int dataLength = port.ReadByte() + 1;
                                         byte[] chipId = new byte[dataLength];
-                                        port.Read(chipId, 0, dataLength);
+                                        for (int readBytes = 0; readBytes < dataLength; )
+                                        {
+                                            readBytes += port.Read(chipId, readBytes, dataLength - readBytes);
+                                        }
 
                                         byte ackAddr = (byte)port.ReadByte();
                                         if (ackAddr == (byte)ReturnCodes.ACK)
@@ -1521,7 +1546,7 @@ namespace FirmwareUpdater.FirmwareService.USART
 
             if (deviceData != null)
             {
-                if (IsCmdSupported(deviceData, CommandCodes.GO))
+                if (IsCmdSupported(deviceData, CommandCodes.READ_MEM))
                 {
                     lock (deviceData.SerialPortLock)
                     {
@@ -1974,7 +1999,7 @@ namespace FirmwareUpdater.FirmwareService.USART
         /// </summary>
         /// <param name="device">Device to get sections from</param>
         /// <param name="start">Start of address</param>
-        /// <param name="end">End of address</param>
+        /// <param name="end">End of address (exclusive)</param>
         /// <returns>List of sector indices</returns>
         private List<byte> GetSectorsIndexList(DeviceEntry device, UInt32 start, UInt32 end)
         {
@@ -2007,7 +2032,7 @@ namespace FirmwareUpdater.FirmwareService.USART
                 {
                     MappingSector sector = deviceData.SectorList[i];
 
-                    if (sector.StartAddress >= start && sector.StartAddress <= end)
+                    if (sector.StartAddress < end && sector.EndAddress > start)
                     {
                         resultList.Add((byte)i);
                     }
@@ -2082,6 +2107,7 @@ namespace FirmwareUpdater.FirmwareService.USART
                 else
                 {
                     OnFirmwareUpdateProgress?.Invoke(this, new FirmwareUpdateProgressEventArgs(deviceEntry, 100, "Wrong file format", true));
+                    return;
                 }
 
                 OnFirmwareUpdateProgress?.Invoke(this, new FirmwareUpdateProgressEventArgs(deviceEntry, 100, "Programming complete", false));

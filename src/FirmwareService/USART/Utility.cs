@@ -44,12 +44,14 @@ namespace FirmwareUpdater.FirmwareService.USART
             if (!String.IsNullOrWhiteSpace(deviceId))
             {
                 var deviceParametersId = deviceId + @"\Device Parameters";
-                var registryKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("System")
-                    .OpenSubKey(@"CurrentControlSet\Enum");
-                registryKey = registryKey.OpenSubKey(deviceParametersId);
-                if (registryKey != null)
+                using (var systemKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("System"))
+                using (var enumKey = systemKey.OpenSubKey(@"CurrentControlSet\Enum"))
+                using (var registryKey = enumKey.OpenSubKey(deviceParametersId))
                 {
-                    portName = registryKey.GetValue("PortName") as String;
+                    if (registryKey != null)
+                    {
+                        portName = registryKey.GetValue("PortName") as String;
+                    }
                 }
             }
             return portName;
@@ -88,9 +90,12 @@ namespace FirmwareUpdater.FirmwareService.USART
             var devicesWmiRecord = new List<ManagementBaseObject>();
             foreach (String address in devices)
             {
-                foreach (var record in QueryMi($"SELECT Description,Caption,DeviceID,PNPDeviceID,Manufacturer FROM Win32_PnPEntity WHERE PNPDeviceID = {address}"))
+                using (var records = QueryMi($"SELECT Description,Caption,DeviceID,PNPDeviceID,Manufacturer FROM Win32_PnPEntity WHERE PNPDeviceID = {address}"))
                 {
-                    devicesWmiRecord.Add(record);
+                    foreach (var record in records)
+                    {
+                        devicesWmiRecord.Add(record);
+                    }
                 }
             }
 
@@ -98,20 +103,21 @@ namespace FirmwareUpdater.FirmwareService.USART
         }
         public static IList<String> LookUpUsbDeviceAddresses(UInt16 vid, UInt16 pid)
         {
-            var regQuery = QueryMi("SELECT Dependent FROM Win32_USBControllerDevice");
-
             var usb = new List<String>();
 
-            foreach (var record in regQuery)
+            using (var regQuery = QueryMi("SELECT Dependent FROM Win32_USBControllerDevice"))
             {
-                var deviceId = (String)record.GetPropertyValue("Dependent");
-                deviceId = deviceId.Split(new String[] { "DeviceID=" }, 2, StringSplitOptions.None)[1];
-                if (deviceId.StartsWith("\"USB") || deviceId.StartsWith("\"FTDI"))
+                foreach (var record in regQuery)
                 {
-                    if (GetVID(deviceId) == vid &&
-                        GetPID(deviceId) == pid)
+                    var deviceId = (String)record.GetPropertyValue("Dependent");
+                    deviceId = deviceId.Split(new String[] { "DeviceID=" }, 2, StringSplitOptions.None)[1];
+                    if (deviceId.StartsWith("\"USB") || deviceId.StartsWith("\"FTDI"))
                     {
-                        usb.Add(deviceId);
+                        if (GetVID(deviceId) == vid &&
+                            GetPID(deviceId) == pid)
+                        {
+                            usb.Add(deviceId);
+                        }
                     }
                 }
             }
