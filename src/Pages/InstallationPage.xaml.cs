@@ -65,6 +65,7 @@ namespace FirmwareUpdater.Pages
             if (path.StartsWith("http"))
             {
                 UpdateUi(InterfaceOptions.ShowDownload);
+                DeleteTempFile(); // The previous device's download
                 m_TempFilePath = Path.GetTempPath() + Path.GetFileName(path);
                 try
                 {

@@ -158,9 +158,15 @@ namespace FirmwareUpdater.Pages
                 m_IsUsartLooking = true;
                 Task.Factory.StartNew(() =>
                 {
-                    UsartFirmwareService.Instance.OnDevicesFound += UsartFirmwareService_OnDevicesFound;
-                    UsartFirmwareService.Instance.LookForDevices(device.VID, device.PID);
-                    m_IsUsartLooking = false;
+                    try
+                    {
+                        UsartFirmwareService.Instance.OnDevicesFound += UsartFirmwareService_OnDevicesFound;
+                        UsartFirmwareService.Instance.LookForDevices(device.VID, device.PID); // Throws if a port cannot be opened
+                    }
+                    finally
+                    {
+                        m_IsUsartLooking = false;
+                    }
                 },
                 TaskCreationOptions.LongRunning);
             }
@@ -186,6 +192,7 @@ namespace FirmwareUpdater.Pages
                         }
                     }
                 }
+                if (otpSector != null)
                 {
                     DfuFirmwareService.Instance.OnDataDownloadDone += DfuFirmwareService_OnFakeOtpDownloadDone;
                     DfuFirmwareService.Instance.DownloadData(device.DeviceEntry, otpSector.StartAddress, 52);
@@ -219,11 +226,14 @@ namespace FirmwareUpdater.Pages
 
         private void ProceedToNextPage()
         {
-            NextButton.Click += (sender1, e1) =>
-            {
-                MoveToChoicePage();
-            };
+            NextButton.Click -= NextButton_Click; // Once, however often the devices are found
+            NextButton.Click += NextButton_Click;
             ActivateNextButton();
+        }
+
+        private void NextButton_Click(object sender, RoutedEventArgs e)
+        {
+            MoveToChoicePage();
         }
 
         private void MoveToChoicePage()
@@ -288,8 +298,9 @@ namespace FirmwareUpdater.Pages
         {
             if (!AreAllDevicesDetected()  && !m_IsDfuLooking && !m_IsEspLooking && !m_IsUsartLooking)
             {
-                Task.Delay(2000).ContinueWith(t => {
-                    if (AreAllDevicesDetected())
+                Task.Delay(2000).ContinueWith(t => Dispatcher.InvokeIfNecessary(() => {
+                    // Not once the page is unloaded
+                    if (m_DeviceElement == null || AreAllDevicesDetected())
                     {
                         return;
                     }
@@ -301,7 +312,7 @@ namespace FirmwareUpdater.Pages
                     }
 
                     StartLookingForAllDevices();
-                });
+                }));
             }
         }
         private void UpdateDevices(List<DeviceEntry> connectedDevicesList)
@@ -329,7 +340,7 @@ namespace FirmwareUpdater.Pages
                             && ((x as Device).Name.Equals(m_DeviceElement.Name))) as Device;
                             if (device != null)
                             {
-                                if(device.VID == itemFound.VID)
+                                if(!check.IsDetected && device.VID == itemFound.VID && device.PID == itemFound.PID)
                                 {
                                     check.Device = device;
                                     check.Device.DeviceEntry = itemFound;
@@ -355,8 +366,8 @@ namespace FirmwareUpdater.Pages
                         m_SearchingTokenSource.Cancel();
                     }
 
-                    m_SearchingTokenSource = new CancellationTokenSource();
-                    CancellationToken cancelToken = m_SearchingTokenSource.Token;
+                    var searchingTokenSource = m_SearchingTokenSource = new CancellationTokenSource();
+                    CancellationToken cancelToken = searchingTokenSource.Token;
                     cancelToken.ThrowIfCancellationRequested();
 
                     Task.Delay(2000, cancelToken).ContinueWith(t => {
@@ -364,10 +375,10 @@ namespace FirmwareUpdater.Pages
                         {
                             StartLookingForAllDevices();
                         }
-                        if (m_SearchingTokenSource != null)
+                        // Only this search's source: a newer one may have taken its place
+                        if (Interlocked.CompareExchange(ref m_SearchingTokenSource, null, searchingTokenSource) == searchingTokenSource)
                         {
-                            m_SearchingTokenSource.Dispose();
-                            m_SearchingTokenSource = null;
+                            searchingTokenSource.Dispose();
                         }
                         
                     },cancelToken);

@@ -88,13 +88,8 @@ namespace FirmwareUpdater.Pages
 
 					// Download devices list
 					Utility.Instance.UpdateDevicesList();
-				}
-				catch // Fail to parse device content
-				{
-					this.Dispatcher.InvokeIfNecessary(onFail);
-				}
-				finally // Success and Fail on UpdateDevicesList()
-				{
+
+					// Devices list, or none, when UpdateDevicesList() did not throw
 					Action callback = () =>
 					{
 						CheckConnectionLayout.Visibility = Visibility.Collapsed;
@@ -104,6 +99,10 @@ namespace FirmwareUpdater.Pages
 					};
 
 					this.Dispatcher.InvokeIfNecessary(callback);
+				}
+				catch // Fail to parse device content
+				{
+					this.Dispatcher.InvokeIfNecessary(onFail);
 				}
 			}
 			else // Fail to connect
