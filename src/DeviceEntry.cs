@@ -132,6 +132,8 @@ namespace FirmwareUpdater
 
             return (item != null && 
                     DevicePath      .Equals(item.DevicePath)    && 
+                    VID             == item.VID                 && 
+                    PID             == item.PID                 && 
                     Port            == item.Port                && 
                     Hub             == item.Hub                 && 
                     SerialPortName  .Equals(item.SerialPortName)

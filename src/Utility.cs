@@ -112,7 +112,7 @@ namespace FirmwareUpdater
         {
             if (firmwareList == null)
             {
-				throw new ArgumentNullException("List is null", "firmwareList");
+				throw new ArgumentNullException("firmwareList", "List is null");
             }
             if (firmwareList.Count == 0)
             {
@@ -253,16 +253,22 @@ namespace FirmwareUpdater
 
             string osCaption            = string.Empty;
             string osVersion            = string.Empty;
-            ManagementClass osManClass  = new ManagementClass("Win32_OperatingSystem");
-            foreach (ManagementObject obj in osManClass.GetInstances())
+            using (ManagementClass osManClass = new ManagementClass("Win32_OperatingSystem"))
+            using (ManagementObjectCollection osInstances = osManClass.GetInstances())
             {
-                if(string.IsNullOrWhiteSpace(osCaption))
+                foreach (ManagementObject obj in osInstances)
                 {
-                    osCaption               = obj.Properties["Caption"].Value.ToString();
-                }
-                if(string.IsNullOrWhiteSpace(osVersion))
-                {
-                    osVersion               = obj.Properties["Version"].Value.ToString();
+                    using (obj)
+                    {
+                        if(string.IsNullOrWhiteSpace(osCaption))
+                        {
+                            osCaption               = obj.Properties["Caption"].Value.ToString();
+                        }
+                        if(string.IsNullOrWhiteSpace(osVersion))
+                        {
+                            osVersion               = obj.Properties["Version"].Value.ToString();
+                        }
+                    }
                 }
             }
             string osBitness            = Environment.Is64BitOperatingSystem ? "64-bit" : "32-bit";
@@ -287,13 +293,19 @@ namespace FirmwareUpdater
             if (!string.IsNullOrEmpty(s_DistinctId)) { return s_DistinctId; }
 
             string processorId          = string.Empty;
-            ManagementClass manClass    = new ManagementClass("Win32_Processor");
-            foreach (ManagementObject obj in manClass.GetInstances())
+            using (ManagementClass manClass = new ManagementClass("Win32_Processor"))
+            using (ManagementObjectCollection instances = manClass.GetInstances())
             {
-                if (string.IsNullOrWhiteSpace(processorId))
+                foreach (ManagementObject obj in instances)
                 {
-                    processorId = obj.Properties["processorID"].Value.ToString();
-                    break;
+                    using (obj)
+                    {
+                        if (string.IsNullOrWhiteSpace(processorId))
+                        {
+                            processorId = obj.Properties["processorID"].Value.ToString();
+                            break;
+                        }
+                    }
                 }
             }
 

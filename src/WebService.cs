@@ -300,7 +300,7 @@ namespace FirmwareUpdater
                         firmware.CompatibleTargets = targets;
 
                         // Change list
-                        foreach (XElement item in firmwareNode.Element(XmlTags.ChangeList.Name).Elements(XmlTags.ChangeList.Item))
+                        foreach (XElement item in firmwareNode.Elements(XmlTags.ChangeList.Name).Elements(XmlTags.ChangeList.Item))
                         {
                             string changeItem = item.Value;
                             firmware.Changes.Add(changeItem);
@@ -432,7 +432,10 @@ namespace FirmwareUpdater
                 using (var response = (HttpWebResponse)request.GetResponse())
                 using (var stream = response.GetResponseStream())
                 {
-                    retImage = Image.FromStream(stream);
+                    // The image reads its stream for as long as it lives: a copy in memory outlives the response
+                    var imageStream = new MemoryStream();
+                    stream.CopyTo(imageStream);
+                    retImage = Image.FromStream(imageStream);
                 }
             }
             catch

@@ -23,7 +23,7 @@ namespace Telnoria.DfuFileFormat
 
         public byte     AlternateSettings;
         public bool     IsTargetNamed;
-        private string  m_TargetName;
+        private string  m_TargetName = string.Empty;
         public int      TargetSize;
         public int      ElementsCount;
 
@@ -121,7 +121,7 @@ namespace Telnoria.DfuFileFormat
             // offset 0.
             int sourceIndex = GetSignatureOffset(buffer);
 
-            if (sourceIndex < 0)
+            if (sourceIndex < 0 || buffer.Length - sourceIndex < TargetPrefixLength)
             {
                 return false;
             }
