@@ -45,10 +45,10 @@ namespace FirmwareUpdater.FirmwareService.Esp32
                 var result = new Byte[8 + Data.Length];
                 result[0] = (Byte) Direction;
                 result[1] = (Byte) CommandCode;
-                var byteSize = BitConverter.GetBytes((UInt16) Data.Length);
-                Array.Copy(byteSize, 0, result, 2, byteSize.Length);
-                var valueSize = BitConverter.GetBytes(Value);
-                Array.Copy(valueSize, 0, result, 4, valueSize.Length);
+                var sizeBytes = BitConverter.GetBytes((UInt16) Data.Length);
+                Array.Copy(sizeBytes, 0, result, 2, sizeBytes.Length);
+                var valueBytes = BitConverter.GetBytes(Value);
+                Array.Copy(valueBytes, 0, result, 4, valueBytes.Length);
                 Array.Copy(Data, 0, result, 8, Data.Length);
                 return result;
             }
@@ -213,7 +213,7 @@ namespace FirmwareUpdater.FirmwareService.Esp32
             Byte[] data = BitConverter.GetBytes(reboot ? 0x00 : 0x01); // 32-bit word
             return new RequestCommand(CommandCodes.FLASH_DEFL_END, data);
         }
-        public static EspCommand GetFlashDelfDataCommand(Byte[] dataToSend, Int32 sequenceNumber)
+        public static EspCommand GetFlashDeflDataCommand(Byte[] dataToSend, Int32 sequenceNumber)
         {
             const Int32 totalDataSize = 16;
             Byte[] data = new Byte[totalDataSize + dataToSend.Length];
@@ -289,7 +289,7 @@ namespace FirmwareUpdater.FirmwareService.Esp32
 
             return new RequestCommand(CommandCodes.MEM_DATA, data);
         }
-        public static EspCommand GetRegWirteCommand(Int32 address, Int32 value, Int32 mask, Int32 delay)
+        public static EspCommand GetRegWriteCommand(Int32 address, Int32 value, Int32 mask, Int32 delay)
         {
             const Int32 totalDataSize = 16;
             Byte[] data = new Byte[totalDataSize];
@@ -312,7 +312,7 @@ namespace FirmwareUpdater.FirmwareService.Esp32
 
             return new RequestCommand(CommandCodes.WRITE_REG, data);
         }
-        public static EspCommand GetRegWirteCommand(Int32 address)
+        public static EspCommand GetRegReadCommand(Int32 address)
         {
             const Int32 totalDataSize = 4;
             Byte[] data = new Byte[totalDataSize];
