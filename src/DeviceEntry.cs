@@ -95,13 +95,13 @@ namespace FirmwareUpdater
 
         private void ParsePort(string locationInfo)
         {
-            string pidTag           = "Port_#";
-            int pidTagIndex         = locationInfo.IndexOf(pidTag);
-            if (pidTagIndex == -1) { return; }
+            string portTag          = "Port_#";
+            int portTagIndex        = locationInfo.IndexOf(portTag);
+            if (portTagIndex == -1) { return; }
 
-            pidTagIndex            += pidTag.Length;
+            portTagIndex           += portTag.Length;
             UInt32 port;
-            if (UInt32.TryParse(locationInfo.Substring(pidTagIndex, 4), out port))
+            if (UInt32.TryParse(locationInfo.Substring(portTagIndex, 4), out port))
             {
                 Port = port;
             }
@@ -109,13 +109,13 @@ namespace FirmwareUpdater
 
         private void ParseHub(string locationInfo)
         {
-            string pidTag           = "Hub_#";
-            int pidTagIndex         = locationInfo.IndexOf(pidTag);
-            if (pidTagIndex == -1) { return; }
+            string hubTag           = "Hub_#";
+            int hubTagIndex         = locationInfo.IndexOf(hubTag);
+            if (hubTagIndex == -1) { return; }
 
-            pidTagIndex            += pidTag.Length;
+            hubTagIndex            += hubTag.Length;
             UInt32 hub;
-            if (UInt32.TryParse(locationInfo.Substring(pidTagIndex, 4), out hub))
+            if (UInt32.TryParse(locationInfo.Substring(hubTagIndex, 4), out hub))
             {
                 Hub = hub;
             }
