@@ -879,9 +879,7 @@ namespace FirmwareUpdater.FirmwareService.USART
         /// <param name="portName">Name of port to look on</param>
         public void LookForDevices(string portName)
         {
-            var alreadyInProgres = LookingForDevices;
-
-            if (alreadyInProgres)
+            if (LookingForDevices)
             {
                 throw new Exception("Already detecting devices");
             }
@@ -988,9 +986,7 @@ namespace FirmwareUpdater.FirmwareService.USART
         /// <param name="pid">Product ID to look for</param>
         public void LookForDevices(UInt16 vid, UInt16 pid)
         {
-            var alreadyInProgres = LookingForDevices;
-
-            if (alreadyInProgres)
+            if (LookingForDevices)
             {
                 throw new Exception("Already detecting devices");
             }
@@ -1116,28 +1112,28 @@ namespace FirmwareUpdater.FirmwareService.USART
             if (LookingForDevices)
             { // Looking for devices isn't aborted
 
-                foreach (FindPortData data1 in portDataArray)
+                foreach (FindPortData portData in portDataArray)
                 {
-                    if (data1.DeviceFound)
+                    if (portData.DeviceFound)
                     {
-                        LookForDevice_AddDevice(vid, pid, data1);
+                        LookForDevice_AddDevice(vid, pid, portData);
                     }
                     else
                     {
-                        if (data1.Port.IsOpen)
+                        if (portData.Port.IsOpen)
                         {
-                            data1.Port.Close();
+                            portData.Port.Close();
                         }
                     }
                 }
             }
             else
             {
-                foreach (FindPortData data1 in portDataArray)
+                foreach (FindPortData portData in portDataArray)
                 {
-                    if (data1.Port.IsOpen)
+                    if (portData.Port.IsOpen)
                     {
-                        data1.Port.Close();
+                        portData.Port.Close();
                     }
                 }
             }
@@ -1454,7 +1450,7 @@ namespace FirmwareUpdater.FirmwareService.USART
                 {
                     if (port.ReadByte() == (byte)ReturnCodes.ACK)
                     {
-                        sendBuffer = BitConverter.GetBytes(startAddress).Reverse<byte>().ToArray<byte>();
+                        sendBuffer = BitConverter.GetBytes(startAddress).Reverse().ToArray();
 
 
                         port.Write(sendBuffer, 0, sendBuffer.Length);
@@ -1618,7 +1614,7 @@ namespace FirmwareUpdater.FirmwareService.USART
 
             if ((block.Length == 0) || (block.Length > 256))
             {
-                throw new ArgumentOutOfRangeException("data", block.Length, "Value must be in range 1-256");
+                throw new ArgumentOutOfRangeException(nameof(block), block.Length, "Value must be in range 1-256");
             }
 
             if (block.Length % 4 != 0)

@@ -103,11 +103,11 @@ namespace FirmwareUpdater.FirmwareService.USART
         }
         public static IList<String> LookUpUsbDeviceAddresses(UInt16 vid, UInt16 pid)
         {
-            var usb = new List<String>();
+            var addresses = new List<String>();
 
-            using (var regQuery = QueryMi("SELECT Dependent FROM Win32_USBControllerDevice"))
+            using (var controllerDevices = QueryMi("SELECT Dependent FROM Win32_USBControllerDevice"))
             {
-                foreach (var record in regQuery)
+                foreach (var record in controllerDevices)
                 {
                     var deviceId = (String)record.GetPropertyValue("Dependent");
                     deviceId = deviceId.Split(new String[] { "DeviceID=" }, 2, StringSplitOptions.None)[1];
@@ -116,13 +116,13 @@ namespace FirmwareUpdater.FirmwareService.USART
                         if (GetVID(deviceId) == vid &&
                             GetPID(deviceId) == pid)
                         {
-                            usb.Add(deviceId);
+                            addresses.Add(deviceId);
                         }
                     }
                 }
             }
 
-            return usb;
+            return addresses;
         }
 
         public static ManagementObjectCollection QueryMi(String query)
