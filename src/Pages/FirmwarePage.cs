@@ -52,7 +52,7 @@ namespace FirmwareUpdater.Pages
 			InitializeComponent();
 			m_DeviceElement = deviceElement ?? throw new ArgumentNullException(nameof(deviceElement));
 
-			Loaded += SoftwarePage_Loaded;
+			Loaded += FirmwarePage_Loaded;
 			MainLayout.SizeChanged += MainLayout_SizeChanged;
 
 			UpdateButton.Click += UpdateButton_Click;
@@ -72,15 +72,13 @@ namespace FirmwareUpdater.Pages
 		{
 			if (m_DeviceElement is Device device)
 			{
-				DeviceData dv = new DeviceData(device);
-				m_DeviceDataList.Add(dv);
+				m_DeviceDataList.Add(new DeviceData(device));
 			}
 			else if (m_DeviceElement is DeviceGroup group)
 			{
 				foreach (Device dev in group.SubdevicesList)
 				{
-					DeviceData dv = new DeviceData(dev);
-					m_DeviceDataList.Add(dv);
+					m_DeviceDataList.Add(new DeviceData(dev));
 				}
 			}
 
@@ -371,8 +369,7 @@ namespace FirmwareUpdater.Pages
 					}
 					else
 					{
-						DateTime date = firmware.Date;
-						fd.Name += string.Format(" ({0})", date.ToString("dd.MM.yyyy"));
+						fd.Name += string.Format(" ({0})", firmware.Date.ToString("dd.MM.yyyy"));
 					}
 
 					FirmwareDataList.Add(fd);
@@ -400,7 +397,7 @@ namespace FirmwareUpdater.Pages
 
 		#region Events
 
-		private void SoftwarePage_Loaded(object sender, RoutedEventArgs e)
+		private void FirmwarePage_Loaded(object sender, RoutedEventArgs e)
 		{
 			IsAdvancedMode = false;
 		}

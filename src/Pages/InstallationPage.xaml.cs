@@ -112,11 +112,11 @@ namespace FirmwareUpdater.Pages
             }
         }
 
-        private void UpdateUi(InterfaceOptions i)
+        private void UpdateUi(InterfaceOptions options)
         {
             Dispatcher.InvokeIfNecessary(() =>
             {
-                switch (i)
+                switch (options)
                 {
                     case InterfaceOptions.ShowDownload:
                         UpdateProgressBar.IsIndeterminate = true;
@@ -167,10 +167,8 @@ namespace FirmwareUpdater.Pages
 
         private void UpdateProgress(float percentage, string message)
         {
-            int per = (int)percentage;
-
             UpdateDescriptionLabel.Content = message;
-            UpdateProgressBar.Value = per;
+            UpdateProgressBar.Value = (int)percentage;
         }
 
         #region Event handlers

@@ -241,7 +241,7 @@ namespace FirmwareUpdater.Pages
             var page = new ChoicePage(m_DeviceElement);
             NavigationService.Navigate(page);
         }
-        private void MoveToSoftwarePage()
+        private void MoveToFirmwarePage()
         {
             var page = new FirmwarePage(m_DeviceElement);
             NavigationService.Navigate(page);
@@ -512,10 +512,10 @@ namespace FirmwareUpdater.Pages
                     string firmwareHash = Encoding.ASCII.GetString(e.Data, offset, size).Replace('\0', ' ').Trim();
                     offset += size;
 
-                    string device1 = device.Name.Replace("-", "").ToLowerInvariant();
-                    string device2 = name.Replace("-", "").ToLowerInvariant();
+                    string deviceName = device.Name.Replace("-", "").ToLowerInvariant();
+                    string otpName = name.Replace("-", "").ToLowerInvariant();
                     bool result = false;
-                    if (device2.Equals(device1))
+                    if (otpName.Equals(deviceName))
                     {
                         result = true;
                     }
@@ -523,8 +523,8 @@ namespace FirmwareUpdater.Pages
                     {
                         foreach(var alias in device.Aliases)
                         {
-                            string device3 = alias.Replace("-", "").ToLowerInvariant();
-                            if(device2.Equals(device3))
+                            string aliasName = alias.Replace("-", "").ToLowerInvariant();
+                            if(otpName.Equals(aliasName))
                             {
                                 result = true;
                                 break;

@@ -12,7 +12,7 @@ namespace FirmwareUpdater.Windows
         /// <summary>
         /// Set only while a dialog is open; Show returns false while it is set.
         /// </summary>
-        private static AboutDialogBox m_MessageBox;
+        private static AboutDialogBox s_AboutDialogBox;
 
         public AboutDialogBox( )
         {
@@ -34,8 +34,8 @@ namespace FirmwareUpdater.Windows
         private void Button_Click(object sender, RoutedEventArgs e)
         {
             // Closes the shared instance rather than this; ShowDialog in Show then returns.
-            m_MessageBox.Close();
-            m_MessageBox = null;
+            s_AboutDialogBox.Close();
+            s_AboutDialogBox = null;
         }
 
         //Macro to move the form onto the screen by dragging
@@ -48,8 +48,8 @@ namespace FirmwareUpdater.Windows
 
         private void MsgBoxCloseButton_MouseUp(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
-            m_MessageBox.Close();
-            m_MessageBox = null;
+            s_AboutDialogBox.Close();
+            s_AboutDialogBox = null;
         }
 
         private void OnNavigate(object sender, RequestNavigateEventArgs e)
@@ -64,16 +64,16 @@ namespace FirmwareUpdater.Windows
         public static bool Show()
         {
             //  If the message box is not already open
-            if (m_MessageBox == null)
+            if (s_AboutDialogBox == null)
             {
                 //  Open the message box
-                m_MessageBox = new AboutDialogBox();
-                m_MessageBox.WindowStartupLocation = WindowStartupLocation.CenterOwner;
+                s_AboutDialogBox = new AboutDialogBox();
+                s_AboutDialogBox.WindowStartupLocation = WindowStartupLocation.CenterOwner;
                 // CenterOwner places the window only if Owner is set before ShowDialog.
-                m_MessageBox.Owner = Application.Current.MainWindow;
-                m_MessageBox.ShowDialog();
+                s_AboutDialogBox.Owner = Application.Current.MainWindow;
+                s_AboutDialogBox.ShowDialog();
                 // Reached only after the window closes, so a later Show can open a fresh one.
-                m_MessageBox = null;
+                s_AboutDialogBox = null;
 
                 return true;
             }
