@@ -222,8 +222,6 @@ namespace FirmwareUpdater
 
                 retDevice = new Device(deviceElement);
 
-                string x = xmlDeviceNode.Attribute(XmlTags.Device.Attributes.PID).Value;
-
                 retDevice.PID               = ParseUInt16(   xmlDeviceNode.Attribute(XmlTags.Device.Attributes.PID)     .Value);
                 retDevice.VID               = ParseUInt16(   xmlDeviceNode.Attribute(XmlTags.Device.Attributes.VID)     .Value);
                 retDevice.Name              =                xmlDeviceNode.Attribute(XmlTags.DeviceElement.Attributes.Name)    .Value;
@@ -272,12 +270,12 @@ namespace FirmwareUpdater
                                 string[] fromTos = fromToStr.Split(SplitChars);
                                 foreach (string fromTo in fromTos)
                                 {
-                                    string[] splitted2 = fromTo.Split(new[] { '-' });
-                                    if (splitted2.Length == 2)
+                                    string[] fromToParts = fromTo.Split(new[] { '-' });
+                                    if (fromToParts.Length == 2)
                                     {
                                         Range range = new Range();
-                                        range.From = splitted2[0];
-                                        range.To = splitted2[1];
+                                        range.From = fromToParts[0];
+                                        range.To = fromToParts[1];
 
                                         targets.Ranges.Add(range);
                                     }

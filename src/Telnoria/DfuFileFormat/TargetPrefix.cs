@@ -80,32 +80,32 @@ namespace Telnoria.DfuFileFormat
             byte[] returnBuffer = new byte[TargetPrefixLength];
             int destinationIndex = 0;
 
-            byte[] chars = Encoding.ASCII.GetBytes(Signature);
-            Array.Copy(chars, 0, returnBuffer, destinationIndex, chars.Length);
-            destinationIndex += chars.Length;
+            byte[] fieldBytes = Encoding.ASCII.GetBytes(Signature);
+            Array.Copy(fieldBytes, 0, returnBuffer, destinationIndex, fieldBytes.Length);
+            destinationIndex += fieldBytes.Length;
 
             returnBuffer[destinationIndex++] = this.AlternateSettings;
 
             // The flag takes four bytes (1 or 0) in machine byte order, matching the 4-byte skip
             // in ParseFrom.
-            chars = BitConverter.GetBytes(this.IsTargetNamed ? 1 : 0);
-            Array.Copy(chars, 0, returnBuffer, destinationIndex, chars.Length);
-            destinationIndex += chars.Length;
+            fieldBytes = BitConverter.GetBytes(this.IsTargetNamed ? 1 : 0);
+            Array.Copy(fieldBytes, 0, returnBuffer, destinationIndex, fieldBytes.Length);
+            destinationIndex += fieldBytes.Length;
 
             // Characters outside ASCII are encoded as '?'.
-            chars = Encoding.ASCII.GetBytes(this.TargetName);
-            Array.Copy(chars, 0, returnBuffer, destinationIndex, chars.Length);
+            fieldBytes = Encoding.ASCII.GetBytes(this.TargetName);
+            Array.Copy(fieldBytes, 0, returnBuffer, destinationIndex, fieldBytes.Length);
             // The index always advances by the full 255 bytes, so a shorter name is followed by
             // zero bytes from the new array.
             destinationIndex += MaxTargetNameLength;
 
-            chars = BitConverter.GetBytes(this.TargetSize);
-            Array.Copy(chars, 0, returnBuffer, destinationIndex, chars.Length);
-            destinationIndex += chars.Length;
+            fieldBytes = BitConverter.GetBytes(this.TargetSize);
+            Array.Copy(fieldBytes, 0, returnBuffer, destinationIndex, fieldBytes.Length);
+            destinationIndex += fieldBytes.Length;
 
-            chars = BitConverter.GetBytes(this.ElementsCount);
-            Array.Copy(chars, 0, returnBuffer, destinationIndex, chars.Length);
-            destinationIndex += chars.Length;
+            fieldBytes = BitConverter.GetBytes(this.ElementsCount);
+            Array.Copy(fieldBytes, 0, returnBuffer, destinationIndex, fieldBytes.Length);
+            destinationIndex += fieldBytes.Length;
 
             return returnBuffer;
         }
